@@ -1,0 +1,15 @@
+using System;
+
+namespace CryptCmdlet.Extensions
+{
+    public static class StringExtensions
+    {
+        /// <summary>
+        /// Case-insensitive match; null yields false.
+        /// </summary>
+        public static bool IsEncryptedString(this string? text)
+        {
+            return text?.StartsWith("enc:", StringComparison.OrdinalIgnoreCase) ?? false;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace SharedModels.Enums
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Warning,
+        Error,
+        Critical
+    }
+}
