@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs the built programs as a user does: scripts in pwsh, the stand-ins under Mono.
+    /// </summary>
+    static class Run
+    {
+        public static readonly string Dir = Path.GetDirectoryName(typeof(Run).Assembly.Location);
+
+        public static string Pwsh(string script)
+        {
+            var pwsh = Environment.GetEnvironmentVariable("PWSH")
+                ?? Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".dotnet/tools/pwsh");
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ps1");
+            File.WriteAllText(file, $"Import-Module '{Dir}/CryptCmdlet.dll'; Import-Module '{Dir}/LogCmdlet.dll'\n{script}");
+            using var process = Start(pwsh, $"-NoProfile -NonInteractive -File {file}");
+            var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            return output;
+        }
+
+        public static Process Start(string file, string args)
+        {
+            var info = new ProcessStartInfo(file, args)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = Dir
+            };
+            return Process.Start(info);
+        }
+    }
+
+    /// <summary>
+    /// The log service stand-in, started under Mono; Lines holds what it printed.
+    /// </summary>
+    sealed class LogServiceProcess : IDisposable
+    {
+        private readonly Process _process;
+        public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+
+        public LogServiceProcess()
+        {
+            _process = Run.Start("mono", $"\"{Run.Dir}/LogService.exe\"");
+            _process.OutputDataReceived += (s, e) => { if (e.Data != null) Lines.Enqueue(e.Data); };
+            _process.BeginOutputReadLine();
+            WaitFor("listening");
+        }
+
+        public string WaitFor(string text, int timeoutMs = 20000)
+        {
+            var until = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (DateTime.Now < until)
+            {
+                var line = Lines.FirstOrDefault(l => l.Contains(text));
+                if (line != null)
+                {
+                    return line;
+                }
+
+                Thread.Sleep(100);
+            }
+
+            return null;
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.Dispose();
+        }
+    }
+}
