@@ -102,21 +102,5 @@ namespace Tests
 
             Assert.Equal(new[] { "kept" }, provider.Messages);
         }
-
-        private class RecordingProvider : ILogProvider
-        {
-            public readonly List<string> Messages = new List<string>();
-            public event EventHandler<Exception> OnError;
-            public event EventHandler<string> OnDebugMessage;
-
-            public void WriteLog(string message, int logLevel, string eventSource = null, string RequestID = null, string identityValue = null)
-            {
-                Messages.Add(message);
-            }
-
-            public void Dispose()
-            {
-            }
-        }
     }
 }

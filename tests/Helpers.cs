@@ -80,3 +80,73 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    using RabbitMQ.Client;
+    using SharedModels.Interfaces;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// Records what a LogManager hands to its log provider.
+    /// </summary>
+    class RecordingProvider : ILogProvider
+    {
+        public readonly List<string> Messages = new List<string>();
+        public event EventHandler<Exception> OnError;
+        public event EventHandler<string> OnDebugMessage;
+
+        public void WriteLog(string message, int logLevel, string eventSource = null, string RequestID = null, string identityValue = null)
+        {
+            lock (Messages)
+            {
+                Messages.Add(message);
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
+    /// The RabbitMQ that .ci/run starts on localhost.
+    /// </summary>
+    static class Broker
+    {
+        public static IConnection Connect()
+        {
+            return new ConnectionFactory { HostName = "localhost" }.CreateConnection();
+        }
+
+        public static uint ConsumerCount(string queue)
+        {
+            using var connection = Connect();
+            using var channel = connection.CreateModel();
+            try
+            {
+                return channel.QueueDeclarePassive(queue).ConsumerCount;
+            }
+            catch (RabbitMQ.Client.Exceptions.OperationInterruptedException)
+            {
+                return 0;
+            }
+        }
+
+        public static bool WaitUntil(Func<bool> condition, int timeoutMs = 20000)
+        {
+            var until = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.Now > until)
+                {
+                    return false;
+                }
+
+                Thread.Sleep(200);
+            }
+
+            return true;
+        }
+    }
+}

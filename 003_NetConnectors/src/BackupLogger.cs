@@ -1,5 +1,6 @@
 using LogCmdlet.API.Enums;
 using LogCmdlet.API.Interfaces;
+using SharedModels.Enums;
 using System;
 using System.IO;
 using System.Reflection;

@@ -10,7 +10,6 @@ using LogCmdlet;
 using LogCmdlet.API;
 using LogCmdlet.API.Interfaces;
 using SharedModels.Enums;
-using SharedModels.Utils;
 using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
 using SharedModels.Providers;

@@ -101,7 +101,7 @@ namespace System.ServiceModel
 
     internal class LogServicePipeChannel : ILogServiceProtocol, IClientChannel
     {
-        private const int ConnectTimeoutMs = 2000;
+        private const int ConnectTimeoutMs = 500;
         private readonly NamedPipeClientStream _pipe;
         private readonly StreamWriter _writer;
 

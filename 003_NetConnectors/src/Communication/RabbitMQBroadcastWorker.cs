@@ -218,7 +218,7 @@ namespace NetConnectors.Communication
                 {
                     passwordHider.OnError += PasswordHider_OnError;
 
-                    var maskedJson = passwordHider.HidePassword(e.Message, Newtonsoft.Json.Formatting.None, PasswordBehavior.JustHideValue);
+                    var maskedJson = passwordHider.HidePassword(e.Message, Newtonsoft.Json.Formatting.None, PasswordBehavior.Hide);
 
                     WriteBroadcastLog(LogLevel.Info, maskedJson, methodName, requestGUID);
 

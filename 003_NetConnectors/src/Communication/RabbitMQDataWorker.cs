@@ -220,14 +220,14 @@ namespace NetConnectors.Communication
                                                        .SetCorrelationID(e.CorrelationId)
                                                        .Build();
                 string requestGUID = requestParams.RequestId;
-                logManager.WriteDBLog((int)LogLevel.Info, $"Received DATA request: Openration {e.Operation}, Assigned requestGUID is '{requestGUID}', ReplyToUrl = {(e.ReplyToUrl ?? string.Empty)}", methodName, requestGUID: requestGUID);
+                logManager.WriteDBLog((int)LogLevel.Info, $"Received DATA request: Openration {e.Operation}, Assigned requestGUID is '{requestGUID}', ReplyToUrl = {(e.ReplyToUrl ?? string.Empty)}", methodName, requestID: requestGUID);
 
                 // Only the masked copy is logged; the raw message still goes to the runner.
                 string passwordHiddenMessage;
                 using (var jsonPasswordHider = scope.Resolve<IJSONHidePassword>())
                 {
                     jsonPasswordHider.OnError += PasswordHider_OnError;
-                    passwordHiddenMessage = jsonPasswordHider.HidePassword(e.Message, Formatting.None, PasswordBehavior.Replace);
+                    passwordHiddenMessage = jsonPasswordHider.HidePassword(e.Message, Formatting.None, PasswordBehavior.Hide);
                     logManager?.WriteDBLog((int)LogLevel.Info, $"{passwordHiddenMessage}", methodName, requestGUID);
                     jsonPasswordHider.OnError -= PasswordHider_OnError;
                 }
@@ -236,7 +236,7 @@ namespace NetConnectors.Communication
                 // redelivered.
                 if (!requestParamCreator.ValidateRequest(e.Message, out string validationError))
                 {
-                    logManager?.WriteDBLog((int)LogLevel.Error, $"Invalid LorneTix request: {validationError}", requestGUID: requestGUID);
+                    logManager?.WriteDBLog((int)LogLevel.Error, $"Invalid LorneTix request: {validationError}", requestID: requestGUID);
 
                     var errorResponse = new PowerShellExecutionResult();
                     errorResponse.ErrorMessages.Add(validationError);
@@ -249,7 +249,7 @@ namespace NetConnectors.Communication
                                         new RabbitMQDataSender(_rabbitMQConnectionParams, logManager));
 
                     e.Ack();
-                    logManager?.WriteDBLog((int)LogLevel.Debug, $"Sending ACK signal", requestGUID: requestGUID);
+                    logManager?.WriteDBLog((int)LogLevel.Debug, $"Sending ACK signal", requestID: requestGUID);
                     return;
                 }
 
@@ -309,7 +309,7 @@ namespace NetConnectors.Communication
                     responseSender.Send(powerShellExecutionResult, requestParams, e.Operation, new RabbitMQDataSender(_rabbitMQConnectionParams, logManager));
 
                     e.Ack();
-                    logManager?.WriteDBLog((int)LogLevel.Info, $"Sending ACK signal", requestGUID: requestGUID);
+                    logManager?.WriteDBLog((int)LogLevel.Info, $"Sending ACK signal", requestID: requestGUID);
                 }
                 else
                 {

@@ -29,7 +29,7 @@ namespace NetConnectors.Communication
         public RabbitMQManager(IRabbitMQWorkerBuilder rabbitMQWorkerBuilder, IRabbitMQWorkerBuilder rabbitMQBroadcastBuilder, ILogManager logManager)
         {
             _logManager = logManager ?? throw new ArgumentNullException(nameof(logManager), "ILogManager cannot be null at RabbitMQ manager initialization");
-            _logManager.WriteDBLog("Starting RabbitMQManager initialization");
+            _logManager.WriteDBLog((int)SharedModels.Enums.LogLevel.Debug, "Starting RabbitMQManager initialization");
             _rabbitMQWorkerBuilder = rabbitMQWorkerBuilder;
             _rabbitMQBroadcastBuilder = rabbitMQBroadcastBuilder;
 
@@ -39,7 +39,7 @@ namespace NetConnectors.Communication
             {
                 throw new Exception($"References to '{nameof(rabbitMQWorkerBuilder)}' should not be the same as for '{nameof(rabbitMQBroadcastBuilder)}' in RabbitMQManager ctor");
             }
-            _logManager.WriteDBLog("RabbitMQManager initialization complete");
+            _logManager.WriteDBLog((int)SharedModels.Enums.LogLevel.Debug, "RabbitMQManager initialization complete");
         }
 
         /// <summary>

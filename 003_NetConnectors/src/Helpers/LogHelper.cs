@@ -14,7 +14,7 @@ namespace NetConnectors.Helpers
         /// Never returns null: when no container is given or resolution fails, a BackupLogger is
         /// returned after logging why.
         /// </summary>
-        public static ILogManager GetLogger(ILifetimeScope lifetimeScope)
+        public static ILogManager GetLogger(this ILifetimeScope lifetimeScope)
         {
             ILogManager managerLog;
             if (lifetimeScope != null)

@@ -6,6 +6,8 @@ namespace SharedModels.Enums
         Info,
         Warning,
         Error,
-        Critical
+        Critical,
+        Off,
+        Fatal
     }
 }

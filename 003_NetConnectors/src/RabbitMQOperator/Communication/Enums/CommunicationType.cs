@@ -1,0 +1,8 @@
+namespace RabbitMQOperator.Communication.Enums
+{
+    public enum CommunicationType
+    {
+        DATA_RECEIVER,
+        Broadcast
+    }
+}
