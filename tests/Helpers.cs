@@ -133,6 +133,13 @@ namespace Tests
             }
         }
 
+        public static uint MessageCount(string queue)
+        {
+            using var connection = Connect();
+            using var channel = connection.CreateModel();
+            return channel.QueueDeclarePassive(queue).MessageCount;
+        }
+
         public static bool WaitUntil(Func<bool> condition, int timeoutMs = 20000)
         {
             var until = DateTime.Now.AddMilliseconds(timeoutMs);
@@ -147,6 +154,62 @@ namespace Tests
             }
 
             return true;
+        }
+    }
+}
+
+namespace Tests
+{
+    using Newtonsoft.Json.Linq;
+    using RabbitMQ.Client;
+    using System.Collections.Generic;
+    using System.Text;
+
+    /// <summary>
+    /// Sends requests as a client of the service does and reads the replies from a reply queue of
+    /// its own.
+    /// </summary>
+    sealed class Requester : IDisposable
+    {
+        private readonly IConnection _connection = Broker.Connect();
+        private readonly IModel _channel;
+        public readonly string ReplyQueue;
+
+        public Requester()
+        {
+            _channel = _connection.CreateModel();
+            ReplyQueue = _channel.QueueDeclare().QueueName;
+        }
+
+        public void Publish(string exchange, string routingKey, string body, string correlationId, string operation)
+        {
+            var properties = _channel.CreateBasicProperties();
+            properties.ReplyTo = ReplyQueue;
+            properties.CorrelationId = correlationId;
+            properties.Headers = operation == null ? null : new Dictionary<string, object> { { "operation", operation } };
+            _channel.BasicPublish(exchange, routingKey, properties, Encoding.UTF8.GetBytes(body));
+        }
+
+        public List<(string CorrelationId, JObject Body)> Replies(int count, string queue = null, int timeoutMs = 30000)
+        {
+            var replies = new List<(string, JObject)>();
+            Broker.WaitUntil(() =>
+            {
+                var message = _channel.BasicGet(queue ?? ReplyQueue, true);
+                if (message != null)
+                {
+                    replies.Add((message.BasicProperties.CorrelationId, JObject.Parse(Encoding.UTF8.GetString(message.Body.ToArray()))));
+                }
+
+                return replies.Count >= count;
+            }, timeoutMs);
+            return replies;
+        }
+
+        public void Dispose()
+        {
+            _channel.Dispose();
+            _connection.Dispose();
         }
     }
 }

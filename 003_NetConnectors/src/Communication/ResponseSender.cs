@@ -1,4 +1,5 @@
 using LogCmdlet.API.Interfaces;
+using Newtonsoft.Json;
 using NetConnectors.Communication.Interfaces;
 using RabbitMQOperator.Communication;
 using SharedModels.Entities;
@@ -10,11 +11,13 @@ namespace NetConnectors.Communication
     {
         private readonly IResponseBuilder _responseBuilder;
         private readonly ILogManager _logManager;
+        private readonly IJSONHidePassword _passwordHider;
 
-        public ResponseSender(IResponseBuilder responseBuilder, ILogManager logManager)
+        public ResponseSender(IResponseBuilder responseBuilder, ILogManager logManager, IJSONHidePassword passwordHider)
         {
             _responseBuilder = responseBuilder;
             _logManager = logManager;
+            _passwordHider = passwordHider;
         }
 
         public bool LogResponse { get; set; }
@@ -28,7 +31,7 @@ namespace NetConnectors.Communication
                     sender.SendRequest(response, requestParams.QueueName, requestParams.CorrelationID);
                     if (LogResponse)
                     {
-                        _logManager.WriteDBLog((int)LogLevel.Info, $"Sent response to '{requestParams.QueueName}': {response}", requestID: requestParams.RequestId);
+                        _logManager.WriteDBLog((int)LogLevel.Info, $"Sent response to '{requestParams.QueueName}': {_passwordHider.HidePassword(response, Formatting.None)}", requestID: requestParams.RequestId);
                     }
                 }
             }
