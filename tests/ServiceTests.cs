@@ -89,6 +89,7 @@ namespace Tests
         [Fact]
         public void FollowsSettingsChangesWithoutRestart()
         {
+            using var logService = new LogServiceProcess();
             using var settings = new Settings();
             var service = new TestService();
             service.Start();

@@ -32,7 +32,15 @@ namespace IPCommunicator
                 return null;
             }
 
-            return await exchange;
+            try
+            {
+                return await exchange;
+            }
+            catch (TimeoutException)
+            {
+                // No runner opened the pipe in time.
+                return null;
+            }
         }
     }
 }
