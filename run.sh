@@ -16,7 +16,12 @@ install() {
 }
 
 broker() {
-    rabbitmqctl status >/dev/null 2>&1 || { rabbitmq-server -detached; rabbitmqctl await_startup; }
+    rabbitmqctl status >/dev/null 2>&1 && return
+    rabbitmq-server -detached
+    # await_startup fails at once while the node is not up yet
+    for _ in $(seq 60); do rabbitmqctl await_startup >/dev/null 2>&1 && return; sleep 2; done
+    echo "RabbitMQ did not start" >&2
+    return 1
 }
 
 case "${1:-}" in
