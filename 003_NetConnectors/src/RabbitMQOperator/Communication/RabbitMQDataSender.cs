@@ -10,11 +10,8 @@ namespace RabbitMQOperator.Communication
     /// </summary>
     public class RabbitMQDataSender : RabbitMQConnection
     {
-        private readonly ILogManager _logManager;
-
         public RabbitMQDataSender(RabbitMQConnectionParams connectionParams, ILogManager logManager) : base(connectionParams)
         {
-            _logManager = logManager;
         }
 
         public void SendRequest(string message, string queueName = null, string correlationId = null)

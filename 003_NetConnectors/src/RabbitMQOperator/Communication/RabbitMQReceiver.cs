@@ -20,13 +20,11 @@ namespace RabbitMQOperator.Communication
         public const string OperationHeader = "operation";
 
         private readonly CommunicationType _communicationType;
-        private readonly ILogManager _logManager;
 
         public RabbitMQReceiver(RabbitMQConnectionParams connectionParams, CommunicationType communicationType, ILogManager logManager)
             : base(connectionParams)
         {
             _communicationType = communicationType;
-            _logManager = logManager;
         }
 
         public event EventHandler<ReceiveMessageArgs> OnRequestReceived;
