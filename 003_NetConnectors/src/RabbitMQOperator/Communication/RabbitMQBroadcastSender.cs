@@ -17,10 +17,7 @@ namespace RabbitMQOperator.Communication
         {
             lock (ChannelLock)
             {
-                if (!IsOpen)
-                {
-                    Open("broadcast sender");
-                }
+                EnsureOpen("broadcast sender");
 
                 Channel.QueueDeclare(RabbitMQConnectionParams.BroadcastResponseQueue, durable: true, exclusive: false, autoDelete: false);
             }

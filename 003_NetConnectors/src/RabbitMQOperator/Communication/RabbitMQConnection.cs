@@ -40,6 +40,17 @@ namespace RabbitMQOperator.Communication
             Channel = Connection.CreateModel();
         }
 
+        /// <summary>
+        /// Opens the connection unless it is open already.
+        /// </summary>
+        protected void EnsureOpen(string name)
+        {
+            if (!IsOpen)
+            {
+                Open(name);
+            }
+        }
+
         public void Disconnect()
         {
             lock (ChannelLock)

@@ -18,10 +18,7 @@ namespace RabbitMQOperator.Communication
         {
             lock (ChannelLock)
             {
-                if (!IsOpen)
-                {
-                    Open($"sender {Params.SendQueueName}");
-                }
+                EnsureOpen($"sender {Params.SendQueueName}");
 
                 var properties = Channel.CreateBasicProperties();
                 properties.CorrelationId = correlationId;
