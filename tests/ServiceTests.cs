@@ -20,6 +20,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Autofac;
 using Xunit;
 
@@ -75,6 +76,7 @@ namespace Tests
 
                 Process.Start("rabbitmqctl", "close_all_connections lost").WaitForExit();
                 Assert.True(Broker.WaitUntil(() => Broker.ConsumerCount(Queue) == 0));
+                Assert.NotNull(logService.WaitFor("Broker error"));
                 service.TimerTick();
                 Assert.Equal(1u, Broker.ConsumerCount(Queue));
             }
@@ -84,6 +86,33 @@ namespace Tests
             }
 
             Assert.Equal(0u, Broker.ConsumerCount(Queue));
+        }
+
+        [Fact]
+        public void StopsWhileAMessageIsNackedOverAndOverWithNoBrokerError()
+        {
+            using var logService = new LogServiceProcess();
+            using var requester = new Requester();
+            var service = new TestService();
+            service.Start();
+            try
+            {
+                Assert.True(Broker.WaitUntil(() => Broker.ConsumerCount(Queue) == 1));
+                // Two at once, so that the consumer is always busy with one of them.
+                requester.Publish(string.Empty, Queue, "this is not json", "C-NACK1", null);
+                requester.Publish(string.Empty, Queue, "this is not json", "C-NACK2", null);
+                Assert.NotNull(logService.WaitFor("Sending NAck"));
+
+                Assert.True(Task.Run(service.Stop).Wait(10000));
+                Assert.Equal(0u, Broker.ConsumerCount(Queue));
+                Assert.Null(logService.WaitFor("' closed: ", 2000));
+            }
+            finally
+            {
+                using var connection = Broker.Connect();
+                using var channel = connection.CreateModel();
+                channel.QueuePurge(Queue);
+            }
         }
 
         [Fact]

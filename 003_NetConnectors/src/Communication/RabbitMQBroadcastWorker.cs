@@ -184,22 +184,24 @@ namespace NetConnectors.Communication
             var logger = LogHelper.GetLogger(scope);
             var methodName = ReflectionHelper.GetFullMethodName();
 
-            if (_isDisposed)
-            {
-                WriteBroadcastLog(LogLevel.Warning, $"request was received, but disposed flag is up. Connector refuses to handle this message and tries to send NAck.", methodName);
-                e.NAck();
-                return;
-            }
-
-            WriteBroadcastLog(LogLevel.Off, $"Processing broadcast healthcheck request. Firstly sending ACK (no sense to hold it till the end)", methodName);
-
-            // The ack is sent before any parsing, so a message that later fails validation or
-            // throws is never redelivered. Its only outcome is the error reply, or just a log
-            // entry if the exception escapes.
-            e.Ack();
-
+            // The try covers the Ack and the NAck too: on a channel that is closing they throw,
+            // and the broker puts the message back by itself.
             try
             {
+                if (_isDisposed)
+                {
+                    WriteBroadcastLog(LogLevel.Warning, $"request was received, but disposed flag is up. Connector refuses to handle this message and tries to send NAck.", methodName);
+                    e.NAck();
+                    return;
+                }
+
+                WriteBroadcastLog(LogLevel.Off, $"Processing broadcast healthcheck request. Firstly sending ACK (no sense to hold it till the end)", methodName);
+
+                // The ack is sent before any parsing, so a message that later fails validation or
+                // throws is never redelivered. Its only outcome is the error reply, or just a log
+                // entry if the exception escapes.
+                e.Ack();
+
                 var paramBuilder = scope.Resolve<IRequestParamCreator>().GetBuilder(e.Message);
 
                 RequestParams requestParams = paramBuilder

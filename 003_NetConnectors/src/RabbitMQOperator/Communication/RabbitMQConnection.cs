@@ -51,19 +51,20 @@ namespace RabbitMQOperator.Communication
             }
         }
 
+        /// <summary>
+        /// Takes no ChannelLock: closing waits for the running message handler, which may need
+        /// that lock to settle its message. A settle on a closing channel throws instead.
+        /// </summary>
         public void Disconnect()
         {
-            lock (ChannelLock)
+            try
             {
-                try
-                {
-                    Channel?.Close();
-                    Connection?.Close();
-                }
-                catch (Exception)
-                {
-                    // Already closed by the broker or the network.
-                }
+                Channel?.Close();
+                Connection?.Close();
+            }
+            catch (Exception)
+            {
+                // Already closed by the broker or the network.
             }
         }
 

@@ -34,7 +34,14 @@ namespace RabbitMQOperator.Communication
         public void Run()
         {
             Open($"{_communicationType} {Params.ReceiveQueueName}");
-            Connection.ConnectionShutdown += (s, e) => OnError?.Invoke(this, $"Connection to '{Params.BrokerHost}' closed: {e.ReplyText}");
+            Connection.ConnectionShutdown += (s, e) =>
+            {
+                // A close that Disconnect asked for is no error.
+                if (e.Initiator != ShutdownInitiator.Application)
+                {
+                    OnError?.Invoke(this, $"Connection to '{Params.BrokerHost}' closed: {e.ReplyText}");
+                }
+            };
 
             string queue;
             if (_communicationType == CommunicationType.Broadcast)
