@@ -72,7 +72,9 @@ namespace RabbitMQOperator.Communication
         {
             Disconnect();
             Channel?.Dispose();
-            Connection?.Dispose();
+            // Not Connection.Dispose: after its abort it waits for the connection's loop with no
+            // time limit, and a loop that the end of the process stops never lets it return.
+            Connection?.Abort(TimeSpan.FromSeconds(5));
             Channel = null;
             Connection = null;
         }
