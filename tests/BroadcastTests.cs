@@ -24,6 +24,8 @@ namespace Tests
         [Fact]
         public void HealthChecksAreAnsweredFromTheRunnersResult()
         {
+            using var settings = new Settings();
+            settings.Change(s => s["IsStatusLogEnabled"] = true);
             using var logService = new LogServiceProcess();
             using var requester = ListenForReplies();
             var service = new TestService();
@@ -32,7 +34,7 @@ namespace Tests
             {
                 requester.Publish(Exchange, "", "{\"object\":{\"id\":\"MS-1\",\"connectorId\":\"C-1\"}}", null, "TESTCONNECTION");
                 requester.Publish(Exchange, "", "{\"object\":{\"id\":\"MS-2\",\"connectorId\":\"C-1\"}}", null, null);
-                requester.Publish(Exchange, "", "{\"object\":{\"id\":\"MS-3\"}}", null, "TESTCONNECTION");
+                requester.Publish(Exchange, "", "{\"object\":{\"id\":\"MS-3\"},\"password\":\"s3cret\"}", null, "TESTCONNECTION");
                 requester.Publish(Exchange, "", "{\"object\":{\"connectorId\":\"C-1\"}}", null, "TESTCONNECTION");
 
                 var replies = requester.Replies(4, RabbitMQConnectionParams.BroadcastResponseQueue).ToDictionary(r => (string)r.Body["managedSystemId"] ?? "none", r => r.Body);
@@ -43,6 +45,8 @@ namespace Tests
                 Assert.Equal("Error", (string)replies["MS-2"]["status"]);
                 Assert.Equal("The request names no operation to run", (string)replies["MS-2"]["lastError"]);
                 Assert.All(new[] { replies["MS-3"], replies["none"] }, reply => Assert.StartsWith("Broadcast request if wrongly formatted", (string)reply["lastError"]));
+                Assert.Contains("\"password\":\"************\"", logService.WaitFor("Message was - '{\"object\":{\"id\":\"MS-3\"}"));
+                Assert.DoesNotContain(logService.Lines, line => line.Contains("s3cret"));
             }
             finally
             {

@@ -237,6 +237,7 @@ namespace Tests
 
             Assert.Equal(new[] { 2 }, levels);
             Assert.Equal(2, Assert.Single(queueChanges)[0].Concurrency);
+            Assert.Equal(new ConfigCollection<RabbitMQQueue> { new RabbitMQQueue { RabbitMQReceiveQueue = "a", Concurrency = 2 } }.GetHashCode(), configurator.Config.RabbitMQQueues.GetHashCode());
             Assert.Single(errors);
             Assert.Equal(2, configurator.Config.LogLevel);
         }

@@ -225,7 +225,7 @@ namespace NetConnectors
                 {
                     // The timer is stopped while the check runs so that a slow check cannot
                     // overlap the next tick. The finally block restarts it after every return or
-                    // exception.
+                    // exception, unless the service was stopped meanwhile.
                     _connectionCheckTimer.Stop();
 
                     // If the configuration has been lost, it is rebuilt here. This also subscribes
@@ -257,7 +257,10 @@ namespace NetConnectors
                 }
                 finally
                 {
-                    _connectionCheckTimer.Start();
+                    if (!_isDisposed)
+                    {
+                        _connectionCheckTimer?.Start();
+                    }
                 }
             }            
         }

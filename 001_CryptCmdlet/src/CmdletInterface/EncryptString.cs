@@ -22,11 +22,16 @@ namespace CryptCmdlet.CmdletInterface
         }
 
         /// <summary>
-        /// Always prefixes the result, so the output is "enc:" followed by Base64. Unlike Decrypt,
-        /// blank input is not passed through. Empty text is still encrypted.
+        /// Prefixes the result, so the output is "enc:" followed by Base64. Null is returned
+        /// unchanged, as Decrypt does; unlike Decrypt, empty or blank text is still encrypted.
         /// </summary>
         public string Encypt(string? stringToEncrypt, string? salt)
         {
+            if (stringToEncrypt == null)
+            {
+                return stringToEncrypt;
+            }
+
             var api = new SymmetricCrypt(new DPAIPWorker());
             var encryptedString = api.EncryptToString(stringToEncrypt, null, salt);
 

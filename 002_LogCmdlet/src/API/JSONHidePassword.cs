@@ -144,9 +144,9 @@ namespace LogCmdlet.API
                     }
                     else if (encryptionDirection == EncryptionDirection.Decrypt)
                     {
-                        // In this branch every matching property is decrypted without the
-                        // IsEncryptedString check used for name/value objects, so a plain value
-                        // throws and the whole recovery is abandoned.
+                        // In this branch every matching property goes to Decrypt without the
+                        // IsEncryptedString check used for name/value objects; Decrypt returns a
+                        // masked or plain value without the prefix unchanged.
                         encryptedValue = new DecryptString().Decrypt(prop.Value.ToString(), null);
                     }
                     else

@@ -39,7 +39,7 @@ namespace NetConnectors.Communication
         private readonly object _lockReceiver = new object();
         /// <summary>
         /// This single static Random is shared by every handler. Random is not thread-safe, so
-        /// concurrent messages calling Next at the same time can disturb its state.
+        /// each call to Next takes a lock on it.
         /// </summary>
         private static Random _random = new Random();
         private RabbitMQConnectionParams _rabbitMQConnectionParams;
@@ -116,14 +116,20 @@ namespace NetConnectors.Communication
 
             try
             {
-                // The lock covers only the swap of the receiver. DisposeReceiver called from
-                // Dispose or OnConcurrencyChanged runs outside the lock.
+                // The lock covers the swap of the receiver; DisposeReceiver takes the same lock
+                // when it is called from Dispose or OnConcurrencyChanged.
                 lock (_lockReceiver)
                 {
                     if (_broadcastReceiver != null)
                     {
                         WriteBroadcastLog(LogLevel.Off, $"receiver is not null, disposing it first");
                         DisposeReceiver();
+                    }
+
+                    // A Dispose that ran while this call waited for the lock leaves no receiver.
+                    if (_isDisposed)
+                    {
+                        return;
                     }
 
                     if (!config.Config.IsRabbitMQEnabled)
@@ -169,6 +175,13 @@ namespace NetConnectors.Communication
         /// </summary>
         private async void BrokerReceiver_RequestReceived(object sender, ReceiveMessageArgs e)
         {
+            // After Dispose the container is gone; the message is left to the closed channel,
+            // which gives it back to the broker.
+            if (_isDisposed)
+            {
+                return;
+            }
+
             WriteBroadcastLog(LogLevel.Off, $"received message");
 
             await ExecuteRequest(e);
@@ -231,9 +244,8 @@ namespace NetConnectors.Communication
                 {
                     WriteBroadcastLog(LogLevel.Error, $"going to send broadcast failure response", methodName, requestGUID);
 
-                    // When the JSON does not deserialize, broadcastRequest is null here.
-                    // SendBroadcastResponse then dereferences it, and that exception ends in the
-                    // outer catch, so no reply goes out.
+                    // When the JSON does not deserialize, broadcastRequest is null here, and the
+                    // reply goes out without the ids.
                     SendBroadcastResponse(broadcastRequest, BroadcastResultType.Error, $"Broadcast request if wrongly formatted and cannot be processed.");
                     return;
                 }
@@ -253,7 +265,11 @@ namespace NetConnectors.Communication
                 // Random.Next has an exclusive upper bound, so the wait is 1 to 4999 ms. This
                 // spreads out connectors that all get the same broadcast at once, so they do not
                 // hit the target system together.
-                var randomWaitTimeMS = _random.Next(1, 5000);
+                int randomWaitTimeMS;
+                lock (_random)
+                {
+                    randomWaitTimeMS = _random.Next(1, 5000);
+                }
 
                 WriteBroadcastLog(LogLevel.Off, $"Generated '{randomWaitTimeMS} ms.' random wait interval for awaiting to offload target system", methodName, requestGUID);
 
@@ -359,10 +375,11 @@ namespace NetConnectors.Communication
         {
             BroadcastConnectorResponse broadcastConnectorResponse = new BroadcastConnectorResponse()
             {
-                connectorId = broadcastRequest.managedSystem.connectorId,
-                managedSystemId = broadcastRequest.managedSystem.id,
+                connectorId = broadcastRequest?.managedSystem?.connectorId,
+                managedSystemId = broadcastRequest?.managedSystem?.id,
                 status = broadcastResult,
-                date = DateTime.Now.ToString("yyyy-MM-dd'T'HH\\:mm\\:ss.fffzz00"),
+                // zzz gives an offset such as +05:30; its colon is dropped for the +0530 form.
+                date = DateTime.Now.ToString("yyyy-MM-dd'T'HH\\:mm\\:ss.fffzzz").Remove(26, 1),
                 host = ConnectorApplication.GetHostAddress(),
                 applicationId = ConnectorApplication.GetApplicationID(),
                 lastError = broadcastResult == BroadcastResultType.Error ? errorMessage : ""
@@ -428,20 +445,22 @@ namespace NetConnectors.Communication
         {
             using var scope = _container.BeginLifetimeScope();
             WriteBroadcastLog(LogLevel.Off, $"disposing Broadcast reciever");
+            // The flag is up before the receiver goes and the container is cleared, so handlers
+            // and receiver rebuilds that come later stop at it.
+            _isDisposed = true;
             DisposeReceiver();
             WriteBroadcastLog(LogLevel.Off, $"disposed Broadcast reciever");
-            // _isDisposed is set after _container is cleared. A handler that checks the flag in
-            // between will still find it false, and it will then fail when it uses the null
-            // container.
             _container = null;
-            _isDisposed = true;
         }
 
         private void DisposeReceiver()
         {
-            _broadcastReceiver?.Disconnect();
-            _broadcastReceiver?.Dispose();
-            _broadcastReceiver = null;
+            lock (_lockReceiver)
+            {
+                _broadcastReceiver?.Disconnect();
+                _broadcastReceiver?.Dispose();
+                _broadcastReceiver = null;
+            }
         }
 
         /// <summary>
@@ -457,7 +476,11 @@ namespace NetConnectors.Communication
             // that called it.
             methodName = methodName ?? ReflectionHelper.GetFullMethodName(2);
 
-            using var scope = _container.BeginLifetimeScope();
+            // A handler that goes on after Dispose finds no container, and its entries are dropped.
+            using var scope = _container?.BeginLifetimeScope();
+            if (scope == null)
+                return;
+
             var logger = LogHelper.GetLogger(scope);
             var config = scope.Resolve<Configurator<ConfigInstance>>();
 
@@ -512,7 +535,10 @@ namespace NetConnectors.Communication
             }
             catch (Exception exc)
             {
-                WriteBroadcastLog(LogLevel.Error, $"error while validating broadcast request - '{exc}'. Message was - '{jsonString}'");
+                // The message is logged with its passwords masked, as ExecuteRequest logs it.
+                using var scope = _container.BeginLifetimeScope();
+                using var passwordHider = scope.Resolve<IJSONHidePassword>();
+                WriteBroadcastLog(LogLevel.Error, $"error while validating broadcast request - '{exc}'. Message was - '{passwordHider.HidePassword(jsonString, Newtonsoft.Json.Formatting.None, PasswordBehavior.Hide)}'");
                 return false;
             }
 

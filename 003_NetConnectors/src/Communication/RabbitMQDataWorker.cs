@@ -56,8 +56,8 @@ namespace NetConnectors.Communication
         }
 
         /// <summary>
-        /// The container is cleared after this, so any later handler that opens a lifetime scope
-        /// will throw.
+        /// The disposed flag is up before the container is cleared, so later handlers stop at it
+        /// without opening a lifetime scope.
         /// </summary>
         public void Dispose()
         {
@@ -65,10 +65,10 @@ namespace NetConnectors.Communication
             {
                 var logManager = LogHelper.GetLogger(scope);
                 logManager?.WriteDBLog((int)LogLevel.Debug, $"Disposing broker reciever");
+                _isDisposed = true;
                 DisposeBrokerReceiver();
                 logManager?.WriteDBLog((int)LogLevel.Debug, $"Disposing broadcast reciever");
                 _container = null;
-                _isDisposed = true;
             }
         }
 
@@ -99,6 +99,10 @@ namespace NetConnectors.Communication
                         logManager?.WriteDBLog((int)LogLevel.Debug, $"Broker receiver is not null, disposing it first");
                         DisposeBrokerReceiver();
                     }
+
+                    // A Dispose that ran while this call waited for the lock leaves no receiver.
+                    if (_isDisposed)
+                        return;
 
                     // The old receiver is already gone at this point, so a disabled config leaves
                     // no receiver running.
@@ -175,6 +179,10 @@ namespace NetConnectors.Communication
         /// </summary>
         private async void BrokerReceiver_RequestReceived(object sender, ReceiveMessageArgs e)
         {
+            // After Dispose the container is gone; the message is refused and left unsettled.
+            if (_isDisposed)
+                return;
+
             using var scope = _container.BeginLifetimeScope();
             var logManager = LogHelper.GetLogger(scope);
 
@@ -393,13 +401,16 @@ namespace NetConnectors.Communication
 
         /// <summary>
         /// Disconnect comes before Dispose; the field is nulled so that later checks see there is
-        /// no receiver.
+        /// no receiver. It runs under the lock that guards the replacement of the receiver.
         /// </summary>
         private void DisposeBrokerReceiver()
         {
-            _brokerReceiver?.Disconnect();
-            _brokerReceiver?.Dispose();
-            _brokerReceiver = null;
+            lock (_lockBrokerReceiver)
+            {
+                _brokerReceiver?.Disconnect();
+                _brokerReceiver?.Dispose();
+                _brokerReceiver = null;
+            }
         }
 
         /// <summary>

@@ -53,13 +53,22 @@ namespace NetConnectors.Communication
                 return;
             }
             // Data and broadcast dictionaries have separate locks so updating one kind never
-            // blocks callers that only need the other.
+            // blocks callers that only need the other. A Dispose that ran while this call waited
+            // for a lock leaves the workers alone.
             lock (_lockDataWorkerObject)
             {
+                if (_isDisposed)
+                {
+                    return;
+                }
                 UpdateWorkerConnections(connectionParams);
             }
             lock (_lockHealthcheckWorkerObject)
             {
+                if (_isDisposed)
+                {
+                    return;
+                }
                 UpdateBroadcastConnections(connectionParams);
             }
         }
@@ -214,8 +223,9 @@ namespace NetConnectors.Communication
         /// <inheritdoc/>
         public void Dispose()
         {
-            // Checked outside the locks first as a cheap exit; the checks inside each lock repeat
-            // it for callers that raced past.
+            // Checked outside the locks first as a cheap exit; the check inside the first lock
+            // repeats it for callers that raced past, and the flag is set there, so only one
+            // caller disposes the workers.
             if (_isDisposed)
             {
                 //already disposed
@@ -228,32 +238,25 @@ namespace NetConnectors.Communication
                     //already disposed
                     return;
                 }
+                _isDisposed = true;
                 foreach (var _worker in _dataWorkers.Values)
                 {
                     _worker.Dispose();
                 }
+                //clear dictionaries after others were disposed
+                _dataWorkers.Clear();
             }
             lock(_lockHealthcheckWorkerObject)
             {
-                if(_isDisposed)
-                {
-                    //already disposed
-                    return;
-                }
                 foreach (var _worker in _broadcastWorkers.Values)
                 {
                     _worker.Dispose();
                 }
+                _broadcastWorkers.Clear();
             }
-            //clear dictionaries after others were disposed
-            _dataWorkers.Clear();
-            _broadcastWorkers.Clear();
             _rabbitMQWorkerBuilder = null;
             _rabbitMQBroadcastBuilder = null;
             _container = null;
-            // The flag is set last, so a second concurrent Dispose can pass every check and
-            // dispose the same workers again before this point.
-            _isDisposed = true;
         }
     }
 }

@@ -16,8 +16,9 @@ namespace SharedModels.ConfigEntities
 
         public override int GetHashCode()
         {
-            // The hash combines the two names and Concurrency. QueueType is not part of it.
-            return (rabbitMQReceiveQueue + rabbitMQResponseQueue + Concurrency.ToString()).GetHashCode();
+            // The hash combines the two names and Concurrency, ignoring case as Equals does.
+            // QueueType is not part of it.
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(rabbitMQReceiveQueue + rabbitMQResponseQueue + Concurrency.ToString());
         }
 
         public string RabbitMQResponseQueue { get { return rabbitMQResponseQueue; } set { rabbitMQResponseQueue = value; } }
@@ -64,8 +65,8 @@ namespace SharedModels.ConfigEntities
         {
             return "RabbitMQReceiveQueue = " + rabbitMQReceiveQueue +
                    ";RabbitMQResponseQueue = " + this.RabbitMQResponseQueue +
-                   string.Format("{0} = {1}", nameof(this.Concurrency), this.Concurrency) +
-                   "QueueType = " + this.QueueType;
+                   string.Format(";{0} = {1}", nameof(this.Concurrency), this.Concurrency) +
+                   ";QueueType = " + this.QueueType;
         }
 
         /// <summary>
