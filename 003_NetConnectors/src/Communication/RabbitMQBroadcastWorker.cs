@@ -229,18 +229,19 @@ namespace NetConnectors.Communication
 
                 // The raw message is logged only after passwords are masked. The handler is
                 // detached before the hider is disposed.
+                string maskedJson;
                 using (var passwordHider = scope.Resolve<IJSONHidePassword>())
                 {
                     passwordHider.OnError += PasswordHider_OnError;
 
-                    var maskedJson = passwordHider.HidePassword(e.Message, Newtonsoft.Json.Formatting.None, PasswordBehavior.Hide);
+                    maskedJson = passwordHider.HidePassword(e.Message, Newtonsoft.Json.Formatting.None, PasswordBehavior.Hide);
 
                     WriteBroadcastLog(LogLevel.Info, maskedJson, methodName, requestGUID);
 
                     passwordHider.OnError -= PasswordHider_OnError;
                 }
 
-                if (!ValidateBroadcastRequest(e.Message, out var broadcastRequest))
+                if (!ValidateBroadcastRequest(e.Message, maskedJson, out var broadcastRequest))
                 {
                     WriteBroadcastLog(LogLevel.Error, $"going to send broadcast failure response", methodName, requestGUID);
 
@@ -508,9 +509,10 @@ namespace NetConnectors.Communication
         /// <summary>
         /// Returns false rather than throwing when the JSON is malformed, managedSystem is missing,
         /// or its id or connectorId is empty. broadcastRequest may still be non-null when this
-        /// returns false.
+        /// returns false. A failure is logged with maskedJson, the message with its passwords
+        /// masked.
         /// </summary>
-        private bool ValidateBroadcastRequest(string jsonString, out BroadcastRequest broadcastRequest)
+        private bool ValidateBroadcastRequest(string jsonString, string maskedJson, out BroadcastRequest broadcastRequest)
         {
             broadcastRequest = null;
 
@@ -535,10 +537,7 @@ namespace NetConnectors.Communication
             }
             catch (Exception exc)
             {
-                // The message is logged with its passwords masked, as ExecuteRequest logs it.
-                using var scope = _container.BeginLifetimeScope();
-                using var passwordHider = scope.Resolve<IJSONHidePassword>();
-                WriteBroadcastLog(LogLevel.Error, $"error while validating broadcast request - '{exc}'. Message was - '{passwordHider.HidePassword(jsonString, Newtonsoft.Json.Formatting.None, PasswordBehavior.Hide)}'");
+                WriteBroadcastLog(LogLevel.Error, $"error while validating broadcast request - '{exc}'. Message was - '{maskedJson}'");
                 return false;
             }
 
