@@ -33,10 +33,10 @@ case "${1:-}" in
         ;;
     start)
         broker
-        cp stubs/RequestRunner/bin/Debug/net48/RequestRunner.exe 003_NetConnectors/bin/Debug/net48/
+        cp stubs/RequestRunner/bin/Debug/net48/RequestRunner.exe NetConnectors/bin/Debug/net48/
         pgrep -f LogService.exe >/dev/null || { mono stubs/LogService/bin/Debug/net48/LogService.exe >>/tmp/logservice.log 2>&1 & }
         export MONO_EVENTLOG_TYPE=local:/tmp/netconnectors-eventlog
-        exec mono-service --no-daemon -l:/tmp/netconnectors.lock -d:003_NetConnectors/bin/Debug/net48 NetConnectors.exe
+        exec mono-service --no-daemon -l:/tmp/netconnectors.lock -d:NetConnectors/bin/Debug/net48 NetConnectors.exe
         ;;
     logservice)
         exec mono stubs/LogService/bin/Debug/net48/LogService.exe "${@:2}"
