@@ -85,7 +85,7 @@ namespace Tests
             Assert.Equal("  ", decrypt.Decrypt("  ", null));
             Assert.Equal(" plain", decrypt.Decrypt(" plain", null));
             Assert.Equal("ENC:abc", decrypt.Decrypt("ENC:abc", null));
-            Assert.Throws<CryptographicException>(() => decrypt.Decrypt(new EncryptString().Encypt("x", "a"), "b"));
+            Assert.Throws<CryptographicException>(() => decrypt.Decrypt(new EncryptString().Encrypt("x", "a"), "b"));
         }
 
         [Fact]

@@ -172,7 +172,7 @@ namespace Tests
         [Fact]
         public void ParamsBuilderMakesOneParamsPerQueueWithThePasswordDecrypted()
         {
-            var crypt = new SymmetricCrypt(new DPAIPWorker());
+            var crypt = new SymmetricCrypt(new DPAPIWorker());
             var file = Path.GetTempFileName();
             File.WriteAllText(file, JObject.FromObject(new
             {

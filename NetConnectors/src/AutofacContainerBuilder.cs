@@ -130,11 +130,11 @@ namespace NetConnectors
                 .InstancePerDependency()
                 .As<IProcessProxy>();
 
-            builder.RegisterType<DPAIPWorker>()
+            builder.RegisterType<DPAPIWorker>()
                 .InstancePerDependency()
                 .As<ICryptoWorker>();
             // SymmetricCrypt is built over whichever ICryptoWorker is registered, here
-            // DPAIPWorker.
+            // DPAPIWorker.
             builder.Register(c => new SymmetricCrypt(c.Resolve<ICryptoWorker>()))
                 .InstancePerDependency();
 

@@ -20,9 +20,9 @@ namespace CryptCmdlet.API
             return _cryptoWorker.EncryptToString(initialString, password, salt);
         }
 
-        public string DecryptFromString(string encyptedString, string password, string salt)
+        public string DecryptFromString(string encryptedString, string password, string salt)
         {
-            return _cryptoWorker.DecryptFromString(encyptedString, password, salt);
+            return _cryptoWorker.DecryptFromString(encryptedString, password, salt);
         }
     }
 }

@@ -43,10 +43,10 @@ namespace CryptCmdlet.CmdletInterface
             }
 
             // For example, "enc:QUJD" leaves "QUJD" for Base64 decoding.
-            var encrypterValue = value.Substring(CommonStrings.EncryptedPrefix.Length);
-            var api = new SymmetricCrypt(new DPAIPWorker());
+            var encryptedValue = value.Substring(CommonStrings.EncryptedPrefix.Length);
+            var api = new SymmetricCrypt(new DPAPIWorker());
 
-            return api.DecryptFromString(encrypterValue, null, salt);
+            return api.DecryptFromString(encryptedValue, null, salt);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace CryptCmdlet.CmdletInterface
 
         protected override void ProcessRecord()
         {
-            var result = Encypt(StringToEnctypt, Entroypy);
+            var result = Encrypt(StringToEnctypt, Entroypy);
 
             WriteObject(result);
         }
@@ -25,14 +25,14 @@ namespace CryptCmdlet.CmdletInterface
         /// Prefixes the result, so the output is "enc:" followed by Base64. Null is returned
         /// unchanged, as Decrypt does; unlike Decrypt, empty or blank text is still encrypted.
         /// </summary>
-        public string Encypt(string? stringToEncrypt, string? salt)
+        public string Encrypt(string? stringToEncrypt, string? salt)
         {
             if (stringToEncrypt == null)
             {
                 return stringToEncrypt;
             }
 
-            var api = new SymmetricCrypt(new DPAIPWorker());
+            var api = new SymmetricCrypt(new DPAPIWorker());
             var encryptedString = api.EncryptToString(stringToEncrypt, null, salt);
 
             return CommonStrings.EncryptedPrefix + encryptedString;

@@ -135,7 +135,7 @@ namespace LogCmdlet.API
                         {
                             // ToString on a non-string value such as an object gives its JSON
                             // text, so the whole subtree is encrypted as one string.
-                            encryptedValue = GetEncyptedString(prop.Value.ToString());
+                            encryptedValue = GetEncryptedString(prop.Value.ToString());
                         }
                         else
                         {
@@ -181,7 +181,7 @@ namespace LogCmdlet.API
                             }
                             else if (_passwordBehavior == PasswordBehavior.Encrypt)
                             {
-                                encryptedValue = GetEncyptedString(valueToken.ToString());
+                                encryptedValue = GetEncryptedString(valueToken.ToString());
                             }
                             else
                             {
@@ -240,7 +240,7 @@ namespace LogCmdlet.API
             }
             return false;
         }
-        private string GetEncyptedString(string str)
+        private string GetEncryptedString(string str)
         {
             // Already encrypted values are kept as they are, so saving twice does not encrypt
             // twice; the decrypt attempt only checks that the value can be read.
@@ -258,7 +258,7 @@ namespace LogCmdlet.API
                 }
             }
             // If that check fails, the already encrypted text is encrypted again.
-            return new EncryptString().Encypt(str, null);
+            return new EncryptString().Encrypt(str, null);
         }
 
         private void RaiseOnWarning(string message)

@@ -9,7 +9,7 @@ namespace CryptCmdlet.Workers
     /// Wraps Windows DPAPI with machine scope: any account on the same machine can decrypt, while
     /// other machines cannot.
     /// </summary>
-    public class DPAIPWorker : ICryptoWorker
+    public class DPAPIWorker : ICryptoWorker
     {
         private readonly byte[] defaultSalt = new byte[]
         {
