@@ -1,3 +1,4 @@
+using CryptCmdlet.Common;
 using System;
 
 namespace CryptCmdlet.Extensions
@@ -9,7 +10,7 @@ namespace CryptCmdlet.Extensions
         /// </summary>
         public static bool IsEncryptedString(this string? text)
         {
-            return text?.StartsWith("enc:", StringComparison.OrdinalIgnoreCase) ?? false;
+            return text?.StartsWith(CommonStrings.EncryptedPrefix, StringComparison.OrdinalIgnoreCase) ?? false;
         }
     }
 }
