@@ -16,13 +16,13 @@ namespace LogCmdlet.API
     /// </summary>
     public sealed class JSONHidePassword : IJSONHidePassword
     {
-        public const string _password = "************";
+        public const string PasswordMask = "************";
 
         /// <summary>
         /// Matching uses Contains, so any key that includes these words is treated as a password,
         /// including keys like "passwordPolicy".
         /// </summary>
-        public static readonly string[] _keys = new string[] { "password",
+        public static readonly string[] PasswordKeys = new string[] { "password",
         "pswd"
         };
 
@@ -129,7 +129,7 @@ namespace LogCmdlet.API
                     {
                         if (_passwordBehavior == PasswordBehavior.Hide)
                         {
-                            encryptedValue = _password;
+                            encryptedValue = PasswordMask;
                         }
                         else if (_passwordBehavior == PasswordBehavior.Encrypt)
                         {
@@ -177,7 +177,7 @@ namespace LogCmdlet.API
                         {
                             if (_passwordBehavior == PasswordBehavior.Hide)
                             {
-                                encryptedValue = _password;
+                                encryptedValue = PasswordMask;
                             }
                             else if (_passwordBehavior == PasswordBehavior.Encrypt)
                             {
@@ -225,12 +225,12 @@ namespace LogCmdlet.API
 
         private bool ContainsKey(string key)
         {
-            if (_keys == null || string.IsNullOrEmpty(key))
+            if (PasswordKeys == null || string.IsNullOrEmpty(key))
             {
                 return false;
             }
 
-            foreach (string s in _keys)
+            foreach (string s in PasswordKeys)
             {
                 // Uppercasing both sides makes the match culture-independent and case-insensitive.
                 if (key.ToUpperInvariant().Contains(s.ToUpperInvariant()))
@@ -249,7 +249,7 @@ namespace LogCmdlet.API
                 RaiseOnWarning("Got string which was identified as encrypted string");
                 try
                 {
-                    string result = new DecryptString().Decrypt(str, null);
+                    new DecryptString().Decrypt(str, null);
                     return str;
                 }
                 catch (Exception e)

@@ -13,9 +13,9 @@ namespace LogCmdlet.Helpers
             try
             {
                 StackFrame stackFrame = new StackTrace().GetFrame(frameDepth);
-                string code = stackFrame.GetMethod().Name;
+                string methodName = stackFrame.GetMethod().Name;
                 // Gives "Type.Method", for example "AddDbLog.ProcessRecord".
-                return $"{stackFrame.GetMethod().ReflectedType.Name}.{code}";
+                return $"{stackFrame.GetMethod().ReflectedType.Name}.{methodName}";
             }
             catch
             {

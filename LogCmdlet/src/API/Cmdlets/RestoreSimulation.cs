@@ -28,17 +28,17 @@ namespace LogCmdlet.API.Cmdlets
                 throw new Exception("Cannot save simulation file if RequestString is empty");
             }
 
-            string hiddenEncodedString = string.Empty;
+            string recoveredString = string.Empty;
 
             using (JSONHidePassword passwordHider = new JSONHidePassword())
             {
                 passwordHider.OnError += PasswordHider_OnError;
                 // On any parse or decrypt failure the input is returned unchanged and the error is
                 // only logged.
-                hiddenEncodedString = passwordHider.RecoverPassword(SimulationString, Newtonsoft.Json.Formatting.Indented);
+                recoveredString = passwordHider.RecoverPassword(SimulationString, Newtonsoft.Json.Formatting.Indented);
 
             }
-            WriteObject(hiddenEncodedString);
+            WriteObject(recoveredString);
         }
 
 

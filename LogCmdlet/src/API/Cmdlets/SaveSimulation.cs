@@ -112,8 +112,8 @@ namespace LogCmdlet.API.Cmdlets
 
             foreach (string currentFilePath in existingSimulationFiles)
             {
-                string currentFileNameWithoutExtension = Path.GetFileName(currentFilePath); //MonitorSmartTasks-3-15_58_18_873.json
-                string[] split = currentFileNameWithoutExtension.Split(new char[] { '-' });
+                string currentFileName = Path.GetFileName(currentFilePath); //MonitorSmartTasks-3-15_58_18_873.json
+                string[] split = currentFileName.Split(new char[] { '-' });
                 // Only names with exactly two hyphens count, so a function name containing '-' is
                 // ignored when picking the next number.
                 if (split.Length != 3)
