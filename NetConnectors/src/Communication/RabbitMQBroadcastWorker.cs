@@ -194,7 +194,6 @@ namespace NetConnectors.Communication
         {
             using var scope = _container.BeginLifetimeScope();
             var config = scope.Resolve<Configurator<ConfigInstance>>();
-            var logger = LogHelper.GetLogger(scope);
             var methodName = ReflectionHelper.GetFullMethodName();
 
             // The try covers the Ack and the NAck too: on a channel that is closing they throw,
@@ -298,7 +297,7 @@ namespace NetConnectors.Communication
                     RequestID = requestGUID,
                     ConnectorName = config.Config.ConnectorName,
                     SaveSimulationRequest = config.Config.IsSaveRequestEnabled,
-                    BatchSize = (int)config.Config.SearchResponseBatchSize,
+                    BatchSize = config.Config.SearchResponseBatchSize,
                     RequestParams = requestParams,
                     IsStatusLogEnabled = config.Config.IsStatusLogEnabled
                 };
@@ -330,24 +329,24 @@ namespace NetConnectors.Communication
 
                 WriteBroadcastLog(LogLevel.Off, $"runner finished working, collecting response", methodName, requestGUID);
 
-                PowerShellExecutionResult subConnectorWindowFeedback = null;
-                string erroString = null;
+                PowerShellExecutionResult executionResult = null;
+                string errorString = null;
                 if (runnerResponse != null)
                 {
                     // If Data does not hold a PowerShellExecutionResult, or ErrorMessages is null,
                     // the next line throws. No reply is sent in that case, and the outer catch
                     // only logs it.
-                    subConnectorWindowFeedback = JsonConvert.DeserializeObject<PowerShellExecutionResult>(runnerResponse.Data);
+                    executionResult = JsonConvert.DeserializeObject<PowerShellExecutionResult>(runnerResponse.Data);
 
-                    if (subConnectorWindowFeedback.ErrorMessages.Count > 0)
+                    if (executionResult.ErrorMessages.Count > 0)
                     {
                         // Several error messages are joined into one lastError string, for example
                         // "a || b".
-                        erroString = string.Join(" || ", subConnectorWindowFeedback.ErrorMessages);
+                        errorString = string.Join(" || ", executionResult.ErrorMessages);
 
                         WriteBroadcastLog(LogLevel.Off, $"sending FAILURE broadcast response", methodName, requestGUID);
 
-                        SendBroadcastResponse(broadcastRequest, BroadcastResultType.Error, erroString);
+                        SendBroadcastResponse(broadcastRequest, BroadcastResultType.Error, errorString);
                         return;
                     }
 
@@ -357,13 +356,13 @@ namespace NetConnectors.Communication
                 }
                 else
                 {
-                    erroString = "runnerResponse was null. Request runner crashed or operation timeout was reached.";
+                    errorString = "runnerResponse was null. Request runner crashed or operation timeout was reached.";
 
-                    WriteBroadcastLog(LogLevel.Error, erroString, methodName, requestGUID, true);
+                    WriteBroadcastLog(LogLevel.Error, errorString, methodName, requestGUID, true);
 
                     WriteBroadcastLog(LogLevel.Off, $"sending FAILURE broadcast response", methodName, requestGUID);
 
-                    SendBroadcastResponse(broadcastRequest, BroadcastResultType.Error, erroString);
+                    SendBroadcastResponse(broadcastRequest, BroadcastResultType.Error, errorString);
                 }
             }
             catch (Exception ex)

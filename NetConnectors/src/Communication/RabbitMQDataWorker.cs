@@ -74,14 +74,14 @@ namespace NetConnectors.Communication
 
         public void Start()
         {
-            CreateBrockerReceiver();
+            CreateBrokerReceiver();
         }
 
         /// <summary>
         /// Always tears down an existing receiver before building a new one, so each call
         /// reconnects rather than adding a second subscriber.
         /// </summary>
-        private void CreateBrockerReceiver()
+        private void CreateBrokerReceiver()
         {
             if (_isDisposed)
                 return;
@@ -148,7 +148,7 @@ namespace NetConnectors.Communication
                 DisposeBrokerReceiver();
             }
 
-            CreateBrockerReceiver();
+            CreateBrokerReceiver();
         }
 
         private void OnBrokerInfo(object sender, string e)
@@ -191,7 +191,7 @@ namespace NetConnectors.Communication
 
             // The comparison is ordinal and case-sensitive, while ExecuteRequest compares SEARCH
             // without regard to case.
-            if (string.Equals("SEARCH", e.Operation))
+            if (string.Equals(Constants.Operations.Search, e.Operation))
             {
 
                 await Task.Delay(300);
@@ -266,11 +266,11 @@ namespace NetConnectors.Communication
 
                 // A fresh GUID for each request pairs the runner process with its pipe, so runners
                 // working at the same time do not cross.
-                string inputGUID = Guid.NewGuid().ToString();
+                string pipeName = Guid.NewGuid().ToString();
 
                 // The arguments are separated by spaces; string values go through ToConsoleString
                 // so that spaces inside them do not split an argument.
-                string pipesArgs = $"{inputGUID} {config.Config.LogLevel} {config.Config.ConnectorName.ToConsoleString()} {config.Config.ExecutionTimeoutMin} {config.Config.LogSize} {executingDir.ToConsoleString()} {requestGUID} {connectorOperation.ToConsoleString()}";
+                string processArgs = $"{pipeName} {config.Config.LogLevel} {config.Config.ConnectorName.ToConsoleString()} {config.Config.ExecutionTimeoutMin} {config.Config.LogSize} {executingDir.ToConsoleString()} {requestGUID} {connectorOperation.ToConsoleString()}";
 
                 var headerParams = new IPHeaderParams
                 {
@@ -279,13 +279,13 @@ namespace NetConnectors.Communication
                     RequestID = requestGUID,
                     ConnectorName = config.Config.ConnectorName,
                     SaveSimulationRequest = config.Config.IsSaveRequestEnabled,
-                    BatchSize = (int)config.Config.SearchResponseBatchSize,
+                    BatchSize = config.Config.SearchResponseBatchSize,
                     RequestParams = requestParams,
                     IsStatusLogEnabled = config.Config.IsStatusLogEnabled
                 };
 
                 logManager?.WriteDBLog((int)LogLevel.Debug, $"Prepared iPHeader to pass to Request runner '{headerParams}'", methodName, requestGUID);
-                var cmd = new MessageInfo()
+                var messageInfo = new MessageInfo()
                 {
                     Data = e.Message,
                     Header = JsonConvert.SerializeObject(headerParams)
@@ -293,13 +293,13 @@ namespace NetConnectors.Communication
 
                 using var processProxy = scope.Resolve<IProcessProxy>();
 
-                logManager?.WriteDBLog((int)LogLevel.Debug, $"Starting request runner by path = {config.Config.RequestRunnerPath}, with args={pipesArgs}", null, requestGUID);
-                processProxy.Start(pipesArgs, config.Config.RequestRunnerPath);
+                logManager?.WriteDBLog((int)LogLevel.Debug, $"Starting request runner by path = {config.Config.RequestRunnerPath}, with args={processArgs}", null, requestGUID);
+                processProxy.Start(processArgs, config.Config.RequestRunnerPath);
                 var pipesClient = scope.Resolve<IPipesClient>();
                 // With ExecutionTimeoutMin = 5, the runner gets at most 300 seconds.
                 var awaitTimeout = TimeSpan.FromMinutes(config.Config.ExecutionTimeoutMin);
                 logManager?.WriteDBLog((int)LogLevel.Debug, $"Starting request runner (awaiting max: '{awaitTimeout.TotalSeconds} sec.')", null, requestGUID);
-                var runnerResponse = await pipesClient.RequestProcessing(cmd, awaitTimeout, inputGUID);
+                var runnerResponse = await pipesClient.RequestProcessing(messageInfo, awaitTimeout, pipeName);
 
                 // A null reply means the runner crashed or timed out; a NAck sends the message
                 // back for another try.
@@ -310,7 +310,7 @@ namespace NetConnectors.Communication
                     var responseSender = scope.Resolve<IResponseSender>();
                     responseSender.LogResponse = true;
                     // Only SEARCH replies respect LogSearchResponses, since they can be large.
-                    if (string.Equals(headerParams.ConnectorOperation, "SEARCH", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(headerParams.ConnectorOperation, Constants.Operations.Search, StringComparison.OrdinalIgnoreCase))
                     {
                         responseSender.LogResponse = config.Config.LogSearchResponses;
                     }
@@ -360,7 +360,7 @@ namespace NetConnectors.Communication
                     if (config.Config.IsStatusLogEnabled)
                         logManager?.WriteDBLog((int)LogLevel.Debug, $"Data receiver is null while checking connection. Creating it back.", ReflectionHelper.GetFullMethodName());
 
-                    CreateBrockerReceiver();
+                    CreateBrokerReceiver();
                     return;
                 }
 
@@ -369,7 +369,7 @@ namespace NetConnectors.Communication
                     if (config.Config.IsStatusLogEnabled)
                         logManager?.WriteDBLog((int)LogLevel.Debug, $"Data receiver is not open while checking connection. Creating it back.", ReflectionHelper.GetFullMethodName());
 
-                    CreateBrockerReceiver();
+                    CreateBrokerReceiver();
                     return;
                 }
 
@@ -428,7 +428,7 @@ namespace NetConnectors.Communication
             if (config.Config.IsRabbitMQEnabled)
             {
                 logManager?.WriteDBLog((int)LogLevel.Debug, $"Invoking creating new brocker (data) receiver");
-                CreateBrockerReceiver();
+                CreateBrokerReceiver();
                 logManager?.WriteDBLog((int)LogLevel.Debug, $"Exited creating new brocker (data) receiver");
 
                 return;
