@@ -193,9 +193,7 @@ namespace NetConnectors
                 .InstancePerDependency()
                 .As<IIPCJsonReader>();
 
-            var container = builder.Build();
-
-            return container;
+            return builder.Build();
         }
 
         #endregion

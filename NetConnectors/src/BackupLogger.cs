@@ -14,7 +14,7 @@ namespace NetConnectors
     {
         private readonly string LogFilePath;
 
-        private const string ConnectorFileName = "BackupLog.txt";
+        private const string BackupLogFileName = "BackupLog.txt";
 
         public BackupLogger()
         {
@@ -22,7 +22,7 @@ namespace NetConnectors
             // directory, which for a Windows service is usually the system folder. The file
             // therefore sits next to the binary that created this logger.
             string executableFolder = Path.GetDirectoryName(Assembly.GetCallingAssembly().Location);
-            LogFilePath = Path.Combine(executableFolder, ConnectorFileName);
+            LogFilePath = Path.Combine(executableFolder, BackupLogFileName);
         }
 
         #region Interface implementation

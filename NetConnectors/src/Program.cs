@@ -9,10 +9,10 @@ namespace NetConnectors
         {
             // In interactive mode the service runs in the console and returns, so the service host
             // is never started.
-            var brand = new ConnectorService();
+            var service = new ConnectorService();
             if (Environment.UserInteractive)
             {
-                brand.RunAsConsole(null);
+                service.RunAsConsole(null);
                 return;
             }
 

@@ -10,10 +10,10 @@ namespace NetConnectors.Helpers
         /// </summary>
         public static string GetFullMethodName(int depth = 1)
         {
-            var method = new StackTrace().GetFrame(depth);
+            var frame = new StackTrace().GetFrame(depth);
 
-            var methodName = method.GetMethod().Name;
-            return $"{method.GetMethod().ReflectedType.Name}.{methodName}";
+            var methodName = frame.GetMethod().Name;
+            return $"{frame.GetMethod().ReflectedType.Name}.{methodName}";
         }
     }
 }

@@ -33,7 +33,7 @@ namespace NetConnectors.Communication.FieldsMap.Validators
                         error = $"The 'metaData' property is null {{attributes:[{{metaData:null}}],id:\"{request["id"]}\",parentAuditLogId:\"{request["parentAuditLogId"]}\", ...}}";
                         return false;
                     }
-                    else if (token.Type == JTokenType.Object && !((JObject)token).HasValues)
+                    else if (token.Type == JTokenType.Object && !token.HasValues)
                     {
                         error = $"The 'metaData' property is empty {{attributes:[{{metaData:{{}}}}],id:\"{request["id"]}\",parentAuditLogId:\"{request["parentAuditLogId"]}\", ...}}";
                         return false;
