@@ -158,13 +158,13 @@ namespace NetConnectors
 
                 builder.SetConfig(_config.Config);
 
-                var rabbitMQConnection = builder.Build();
+                var connectionParams = builder.Build();
 
                 var rabbitmq = scope.Resolve<IRabbitMQManager>();
                 // The manager receives the root container rather than the short-lived scope, so
                 // anything it resolves later outlives this using block.
                 rabbitmq.SetContainer(_container);
-                rabbitmq.UpdateConnections(rabbitMQConnection);
+                rabbitmq.UpdateConnections(connectionParams);
             }
         }
 
@@ -297,9 +297,9 @@ namespace NetConnectors
 
                 builder.SetConfig(_config.Config);
 
-                var rabbitMQConnection = builder.Build();
+                var connectionParams = builder.Build();
 
-                rabbitMQManager.UpdateConfig(rabbitMQConnection);
+                rabbitMQManager.UpdateConfig(connectionParams);
             }
         }
         

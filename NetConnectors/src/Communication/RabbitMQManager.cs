@@ -78,9 +78,9 @@ namespace NetConnectors.Communication
             //drop connections that are not in the list anymore
             foreach (var connectionName in _dataWorkers.Keys.Except(connectionParams.Select(c => c.SendQueueName).ToList(), StringComparer.CurrentCultureIgnoreCase).ToList())
             {
-                if (_dataWorkers.TryGetValue(connectionName, out var _connection))
+                if (_dataWorkers.TryGetValue(connectionName, out var connection))
                 {
-                    _connection.Dispose();
+                    connection.Dispose();
                     _dataWorkers.Remove(connectionName);
                 }
             }
@@ -88,24 +88,24 @@ namespace NetConnectors.Communication
             //add new connections
             foreach (var connectionParam in connectionParams)
             {
-                var oldParams = _dataWorkers.Keys.FirstOrDefault(w => string.Equals(w, connectionParam.SendQueueName, StringComparison.CurrentCultureIgnoreCase));
-                if (oldParams == null)
+                var existingName = _dataWorkers.Keys.FirstOrDefault(w => string.Equals(w, connectionParam.SendQueueName, StringComparison.CurrentCultureIgnoreCase));
+                if (existingName == null)
                 {
                     // The builder is shared and stateful: container and config must be set right
                     // before each Build, and calls must stay under the lock so two updates cannot
                     // interleave their settings.
                     _rabbitMQWorkerBuilder.SetContainer(_container);
                     _rabbitMQWorkerBuilder.SetConnectionConfig(connectionParam);
-                    IRabbitMQWorker rabbitConnection = _rabbitMQWorkerBuilder.Build(Enums.CommunicationTypes.Data);
+                    IRabbitMQWorker worker = _rabbitMQWorkerBuilder.Build(Enums.CommunicationTypes.Data);
                     // The worker is registered before Start, so if Start throws the entry still
                     // exists and a later removal or Dispose will release it.
-                    _dataWorkers.Add(connectionParam.SendQueueName, rabbitConnection);
-                    rabbitConnection.Start();
+                    _dataWorkers.Add(connectionParam.SendQueueName, worker);
+                    worker.Start();
                     continue;
                 }
         
                 //workers connections already exists
-                if (_dataWorkers.TryGetValue(oldParams, out var connection))
+                if (_dataWorkers.TryGetValue(existingName, out var connection))
                 {
                     // Only queue name and prefetch count are pushed to a running worker; other
                     // parameter changes on an existing send queue take effect through
@@ -136,9 +136,9 @@ namespace NetConnectors.Communication
             //drop connections that are not in the list anymore
             foreach (var connectionName in _broadcastWorkers.Keys.Except(connectionParams.Select(c => c.BrokerHost).ToList(), StringComparer.CurrentCultureIgnoreCase).ToList())
             {
-                if (_broadcastWorkers.TryGetValue(connectionName, out var _connection))
+                if (_broadcastWorkers.TryGetValue(connectionName, out var connection))
                 {
-                    _connection.Dispose();
+                    connection.Dispose();
                     _broadcastWorkers.Remove(connectionName);
                 }
             }
@@ -149,14 +149,14 @@ namespace NetConnectors.Communication
                 // Broadcast workers are keyed by broker host, so several connections on the same
                 // host share one dashboard worker; the first entry for a host supplies its
                 // settings.
-                var oldParams = _broadcastWorkers.Keys.FirstOrDefault(w => string.Equals(w, connectionParam.BrokerHost, StringComparison.CurrentCultureIgnoreCase));
-                if (oldParams == null)
+                var existingName = _broadcastWorkers.Keys.FirstOrDefault(w => string.Equals(w, connectionParam.BrokerHost, StringComparison.CurrentCultureIgnoreCase));
+                if (existingName == null)
                 {
                     _rabbitMQBroadcastBuilder.SetContainer(_container);
                     _rabbitMQBroadcastBuilder.SetConnectionConfig(connectionParam);
-                    IRabbitMQWorker rabbitConnection = _rabbitMQBroadcastBuilder.Build(Enums.CommunicationTypes.BroadcastDashboard);
-                    _broadcastWorkers.Add(connectionParam.BrokerHost, rabbitConnection);
-                    rabbitConnection.Start();
+                    IRabbitMQWorker worker = _rabbitMQBroadcastBuilder.Build(Enums.CommunicationTypes.BroadcastDashboard);
+                    _broadcastWorkers.Add(connectionParam.BrokerHost, worker);
+                    worker.Start();
                     continue;
                 }
             }
@@ -239,18 +239,18 @@ namespace NetConnectors.Communication
                     return;
                 }
                 _isDisposed = true;
-                foreach (var _worker in _dataWorkers.Values)
+                foreach (var worker in _dataWorkers.Values)
                 {
-                    _worker.Dispose();
+                    worker.Dispose();
                 }
                 //clear dictionaries after others were disposed
                 _dataWorkers.Clear();
             }
             lock(_lockHealthcheckWorkerObject)
             {
-                foreach (var _worker in _broadcastWorkers.Values)
+                foreach (var worker in _broadcastWorkers.Values)
                 {
-                    _worker.Dispose();
+                    worker.Dispose();
                 }
                 _broadcastWorkers.Clear();
             }
